@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -20,7 +21,7 @@ namespace Tests
             return Path.Combine(root, folder, "bin", dir.Parent.Name, dir.Name, name + ".exe");
         }
 
-        public static Process Start(string file, string arguments)
+        public static Process Start(string file, string arguments, IDictionary<string, string> environment = null)
         {
             var info = new ProcessStartInfo(file, arguments)
             {
@@ -28,6 +29,10 @@ namespace Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
+            foreach (var variable in environment ?? new Dictionary<string, string>())
+            {
+                info.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             return Process.Start(info);
         }
     }
