@@ -99,6 +99,8 @@ namespace Tests
                 Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, written.Take(3));
                 Assert.Equal(printed, Encoding.UTF8.GetString(written, 3, written.Length - 3));
             }
+            // The JSON library came from the resource embedded in the exe.
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Programs.Exe("002_FindReg", "FindReg")), "Newtonsoft.Json.dll")));
         }
 
         [Fact]

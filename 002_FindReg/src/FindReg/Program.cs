@@ -10,6 +10,7 @@ namespace FindReg
     {
         static void Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach();
             string pcName = System.Environment.MachineName;
             // ApplicationData is the roaming app-data folder, not LocalApplicationData.
             string strLocalAppDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
