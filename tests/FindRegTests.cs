@@ -126,7 +126,7 @@ namespace Tests
                 }
                 string sn = source == 0 ? "FW-0" : source <= Fallbacks.Length ? "REG-" + source : "unknow";
                 int c = source <= Fallbacks.Length ? source : 0;
-                Assert.Equal(Json("P-20", "P-20", sn, "Other Maker", c), RunFindReg(out int exitCode));
+                Assert.Equal(Json("P-20", "P-20", sn, "Other Maker", c), RunFindReg(out _));
             }
         }
 
