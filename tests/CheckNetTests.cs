@@ -17,12 +17,15 @@ namespace Tests
         /// </summary>
         static Process Start(bool mapHost)
         {
-            string hosts = Path.GetTempFileName();
-            File.WriteAllText(hosts, "127.0.0.1 www.baidu.com\n");
             string script = "mount -t sysfs sysfs /sys && ip link set lo up"
-                + " && ip link add v0 type veth peer name v1 && ip link set v0 up && ip link set v1 up"
-                + (mapHost ? " && mount --bind " + hosts + " /etc/hosts" : "")
-                + " && exec mono " + Programs.Exe("001_CheckNet", "CheckNet");
+                + " && ip link add v0 type veth peer name v1 && ip link set v0 up && ip link set v1 up";
+            if (mapHost)
+            {
+                string hosts = Path.GetTempFileName();
+                File.WriteAllText(hosts, "127.0.0.1 www.baidu.com\n");
+                script += " && mount --bind " + hosts + " /etc/hosts";
+            }
+            script += " && exec mono " + Programs.Exe("001_CheckNet", "CheckNet");
             return Programs.Start("unshare", "-mn sh -c '" + script + "'");
         }
 
