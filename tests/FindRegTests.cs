@@ -113,14 +113,19 @@ namespace Tests
                 SetKey(Fallbacks[i][0], Fallbacks[i][1], "REG-" + (i + 1));
             }
 
-            // Each pass removes the source that won the pass before.
+            // Each pass takes away the source that won the pass before: the firmware serial becomes a
+            // placeholder, the first key loses its value, and the other keys go.
             for (int source = 0; source <= Fallbacks.Length + 1; source++)
             {
                 if (source == 1)
                 {
-                    File.Delete(Path.Combine(Dmi, "product_serial"));
+                    File.WriteAllText(Path.Combine(Dmi, "product_serial"), "To be filled by O.E.M.\n");
                 }
-                else if (source > 1)
+                else if (source == 2)
+                {
+                    SetKey(Fallbacks[0][0]);
+                }
+                else if (source > 2)
                 {
                     Directory.Delete(KeyFolder(Fallbacks[source - 2][0]), true);
                 }

@@ -50,10 +50,9 @@ namespace FindReg
 
             if (string.IsNullOrEmpty(config.sn))
             {
-                // ?. covers a missing vendor key. A present key without the value still throws on
-                // ToString.
+                // ?. covers a missing vendor key; a present key without the value is skipped too.
                 RegistryKey emSubkey = evritraSubkey?.OpenSubKey(@"EMDriverExtension\Hardware");
-                if (emSubkey != null)
+                if (emSubkey != null && emSubkey.GetValue("SN") != null)
                 {
                     config.sn = emSubkey.GetValue("SN").ToString();
                     config.c = 1;
@@ -62,7 +61,7 @@ namespace FindReg
             if (string.IsNullOrEmpty(config.sn))
             {
                 RegistryKey iMSubkey = evritraSubkey?.OpenSubKey(@"ImController\PluginData\EvritraAuthenticationPlugin\SysInfo");
-                if (iMSubkey != null)
+                if (iMSubkey != null && iMSubkey.GetValue("Serial") != null)
                 {
                     config.sn = iMSubkey.GetValue("Serial").ToString();
                     config.c = 2;
@@ -72,7 +71,7 @@ namespace FindReg
             {
                 // WOW6432Node is the 32-bit registry view on 64-bit Windows.
                 RegistryKey macSubkey = softSubkey.OpenSubKey(@"WOW6432Node\Evritra\MachineInfo");
-                if (macSubkey != null)
+                if (macSubkey != null && macSubkey.GetValue("SerialNumber") != null)
                 {
                     config.sn = macSubkey.GetValue("SerialNumber").ToString();
                     config.c = 3;
@@ -81,7 +80,7 @@ namespace FindReg
             if (string.IsNullOrEmpty(config.sn))
             {
                 RegistryKey defaultSubkey = Registry.Users.OpenSubKey(@".DEFAULT\Software\SetID");
-                if (defaultSubkey != null)
+                if (defaultSubkey != null && defaultSubkey.GetValue("xxwsid_sn") != null)
                 {
                     config.sn = defaultSubkey.GetValue("xxwsid_sn").ToString();
                     config.c = 4;
@@ -90,7 +89,7 @@ namespace FindReg
             if (string.IsNullOrEmpty(config.sn))
             {
                 RegistryKey intelSubkey = myLocalMachine.OpenSubKey(@"SOFTWARE\Intel\Setup and Configuration Software\SystemDiscovery\GeneralInfo");
-                if (intelSubkey != null)
+                if (intelSubkey != null && intelSubkey.GetValue("MachineSerialNumber") != null)
                 {
                     config.sn = intelSubkey.GetValue("MachineSerialNumber").ToString();
                     config.c = 5;
@@ -100,7 +99,7 @@ namespace FindReg
             {
                 // Same key as source 5, read through the 32-bit view.
                 RegistryKey intel2Subkey = myLocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Intel\Setup and Configuration Software\SystemDiscovery\GeneralInfo");
-                if (intel2Subkey != null)
+                if (intel2Subkey != null && intel2Subkey.GetValue("MachineSerialNumber") != null)
                 {
                     config.sn = intel2Subkey.GetValue("MachineSerialNumber").ToString();
                     config.c = 6;
@@ -128,9 +127,8 @@ namespace FindReg
 
 
         /// <summary>
-        /// Returns the first serial without a placeholder marker. A query failure or a null
-        /// SerialNumber ends the search and keeps whatever was read last, or "" if nothing was
-        /// read.
+        /// Returns the first serial without a placeholder marker, or "" if there is none. A query
+        /// failure or a null SerialNumber ends the search.
         /// </summary>
         public static string GetPcsnString()
         {
@@ -151,6 +149,7 @@ namespace FindReg
                     {
                         break;
                     }
+                    strSerialNumber = "";
                 }
             }
             catch (Exception)
