@@ -10,7 +10,7 @@ namespace CheckNet
 		public static void Main()
 		{
 			NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
-			NewMethod();
+			CheckNetwork();
 			// This keeps the process alive so the address-change handler can fire.
 			Console.ReadLine();
 		}
@@ -34,11 +34,11 @@ namespace CheckNet
 			// Address changes trigger a recheck only while one of these processes is running.
 			if (System.Diagnostics.Process.GetProcessesByName("EvritraBaiying").Length > 0 || System.Diagnostics.Process.GetProcessesByName("electron").Length > 0)
 			{
-				NewMethod();
+				CheckNetwork();
 			}
 		}
 
-		private static void NewMethod()
+		private static void CheckNetwork()
 		{
 			string test_url = "www.baidu.com";
 			using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
