@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
 
@@ -18,7 +19,7 @@ namespace CheckNet
 		static string NetworkInterfaceType()
 		{
 			System.Collections.Generic.List<string> arrTypes = new System.Collections.Generic.List<string>();
-			foreach (NetworkInterface networkInterface in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(NetworkInterface.GetAllNetworkInterfaces(), x => x.OperationalStatus == OperationalStatus.Up && x.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)))
+			foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces().Where(x => x.OperationalStatus == OperationalStatus.Up && x.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback))
 			{
 				// Each interface type is listed only once, even if several interfaces share it.
 				if (arrTypes.FindIndex(x => x == networkInterface.NetworkInterfaceType.ToString()) == -1)
