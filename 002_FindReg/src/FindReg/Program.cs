@@ -13,8 +13,8 @@ namespace FindReg
             Costura.AssemblyLoader.Attach();
             string pcName = System.Environment.MachineName;
             // ApplicationData is the roaming app-data folder, not LocalApplicationData.
-            string strLocalAppDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            string strEvritraPath = strLocalAppDataPath + @"\lenovo\baiying";
+            string strAppDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            string strEvritraPath = strAppDataPath + @"\lenovo\baiying";
             // Creates any missing folders and does nothing if they already exist.
             Directory.CreateDirectory(strEvritraPath);
 
