@@ -135,12 +135,11 @@ namespace FindReg
             string strSerialNumber = "";
             try
             {
-                ManagementObjectSearcher getSerialNumber = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
-                ManagementObjectCollection cols = getSerialNumber.Get();
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
+                ManagementObjectCollection cols = searcher.Get();
                 foreach (ManagementBaseObject mo in cols)
                 {
-                    object oserial = mo["SerialNumber"];
-                    strSerialNumber = oserial.ToString();
+                    strSerialNumber = mo["SerialNumber"].ToString();
                     if (!string.IsNullOrEmpty(strSerialNumber)
                         && strSerialNumber != "To be filled by O.E.M"
                         && !strSerialNumber.Contains("O.E.M")
